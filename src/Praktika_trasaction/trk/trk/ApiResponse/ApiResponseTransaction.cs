@@ -1,0 +1,7 @@
+namespace trk.ApiResponse
+{
+    class ApiResponseTransaction : Response
+    {
+        public Transaction data;
+    }
+}

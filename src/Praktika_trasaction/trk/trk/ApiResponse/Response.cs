@@ -1,0 +1,7 @@
+namespace trk.ApiResponse
+{
+    class Response
+    {
+        public int status = 0;
+    }
+}

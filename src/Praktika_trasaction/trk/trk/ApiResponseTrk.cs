@@ -1,0 +1,7 @@
+namespace trk
+{
+    class ApiResponseTrk : ApiResponse.Response
+    {
+        public Trk[] data { get; set; }
+    }
+}

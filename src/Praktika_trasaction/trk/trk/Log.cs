@@ -1,0 +1,61 @@
+using System;
+
+namespace trk
+{
+    class Log
+    {
+        public string path;
+        public int address;
+        public System.IO.StreamWriter reader;
+
+        private static string dirPath = @"Logs";
+        
+        public static void install() 
+        {
+            if (!System.IO.Directory.Exists(dirPath))
+            {
+                System.IO.Directory.CreateDirectory(dirPath);
+            }
+        }
+
+        public Log(int address)
+        {
+            this.address = address;
+            DateTime dt = DateTime.Now;
+
+            string y = dt.ToString("yyyy");
+            path = dirPath + @"\" + y;
+            if (!System.IO.Directory.Exists(path))
+            {
+                System.IO.Directory.CreateDirectory(path);
+            }
+
+            string m = dt.ToString("MMMM");
+            path = path + @"\" + m;
+            if (!System.IO.Directory.Exists(path))
+            {
+                System.IO.Directory.CreateDirectory(path);
+            }
+
+            string d = dt.ToString("dd");
+            path = path + @"\" + d;
+            if (!System.IO.Directory.Exists(path))
+            {
+                System.IO.Directory.CreateDirectory(path);
+            }
+
+            string s = dt.ToString("hh-mm-ss");
+            path = path + @"\" + address.ToString() + "-" + s + ".txt";
+        }
+
+        public void WriteLine(string msg) 
+        {
+            DateTime dt = DateTime.Now;
+            reader = new System.IO.StreamWriter(path, true);
+            reader.WriteLine(dt.ToString("hh:mm:ss") + " " + msg);
+            reader.Close();
+        }
+
+
+    }
+}

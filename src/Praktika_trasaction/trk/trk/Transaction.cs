@@ -1,0 +1,11 @@
+namespace trk
+{
+    class Transaction
+    {
+        public int id;
+        public float volumeStart;
+        public float price;
+        public int status;
+        public float volume;
+    }
+}

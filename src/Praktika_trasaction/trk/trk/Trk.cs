@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace trk
+{
+    class Trk
+    {
+        public int id { get; set; }
+        public int port { get; set; }
+
+
+        public System.IO.Ports.SerialPort reader;
+        public TrkAddress[] addresses;
+        private object looker = new object();
+        public int indexAddressNow;
+
+        public void install() 
+        {
+            int idTrk = id;
+            int portTrk = port;
+
+            string namePort = "COM" + portTrk;
+
+            reader = new System.IO.Ports.SerialPort(namePort);
+            reader.BaudRate = 4800;
+            reader.Parity = System.IO.Ports.Parity.Even;
+            reader.StopBits = System.IO.Ports.StopBits.Two;
+            reader.DataBits = 7;
+            reader.Handshake = System.IO.Ports.Handshake.None;
+            reader.RtsEnable = true;
+            reader.WriteTimeout = 400;
+            reader.ReadTimeout  = 400;
+            
+            try
+            {
+                reader.Open();
+            }catch(Exception e)
+            {
+                Console.WriteLine(namePort + " занят");
+            }
+
+            Log.install();
+        }
+
+
+        
+        public void sendRequestTrkAddressesStatus(object sender)
+        {
+            try
+            {   
+                Console.Clear();
+                byte[] byteArray;
+                for (int i = 0; i < addresses.Length; i++)
+                {
+                    indexAddressNow = i;
+                    byteArray = addresses[i].getCommandStatusWrite();
+
+                    readerWrite(byteArray);
+                    getResponseTrk();
+
+                    if (addresses[i].statusTrk == "set-doza")
+                    {
+                        byteArray = addresses[i].getCommandSetPrice();
+                        readerWrite(byteArray);
+                        getResponseTrk();
+
+                        byteArray = addresses[i].getCommandSetDoza();
+                        readerWrite(byteArray);
+                        getResponseTrk();
+
+                        byteArray = addresses[i].getCommandAuthorization();
+                        readerWrite(byteArray);
+                        getResponseTrk();
+
+                        addresses[i].statusTrk = "set-doza-ok";
+                    }
+
+                    if (addresses[i].statusTrk == "fuel")
+                    {
+                        byteArray = addresses[i].getCommandNowVolume();
+                        readerWrite(byteArray);
+                        getResponseTrk();
+                    }
+
+                    if (addresses[i].statusTrk == "end")
+                    {
+                        byteArray = addresses[i].getCommandNowFullVolume();
+                        readerWrite(byteArray);
+                        getResponseTrk();
+
+                        byteArray = addresses[i].getCommandEnd();
+                        readerWrite(byteArray);
+                        getResponseTrk();
+
+                        addresses[i].sendRequestEnd();
+                    }
+
+                    Console.WriteLine("id: {0} address: {1} nozle: {2} status: {3} volume: {4}", id, addresses[indexAddressNow].address, addresses[indexAddressNow].Nozle, addresses[indexAddressNow].statusTrk, addresses[indexAddressNow].Volume);
+                }
+
+            }
+            catch (Exception e)
+            {
+               Console.WriteLine(e.ToString());
+               install();
+            }
+        }
+
+        public void getResponseTrk()
+        {
+            lock (looker)
+            {
+                List<byte> values = new List<byte>();
+
+                while (!validCommand(values.ToArray()))
+                {
+                    values.Add((byte)reader.ReadByte());
+                }
+
+                addresses[indexAddressNow].runCommand(values.ToArray());
+            }
+        }
+
+       
+        bool validCommand(byte[] command) 
+        {
+            bool status = false;
+
+            if (command.Length >= 7 && command[0] == 127 && command[1] == 2 && 
+                command[command.Length - 3] == 3 && command[command.Length - 2] == 3)
+            {
+
+                int i = 2;
+                byte CRC = 0;
+
+                while ((!(command[i] == 3) && !(command[i+1] == 3)))
+                {
+                    CRC ^= command[i];
+                    i += 2;
+                }
+                
+                CRC ^= 3;
+                CRC |= 0x40;
+                
+                if ( CRC == command[command.Length - 1])
+                {
+                    status = true;
+                }
+            }
+
+            if (command.Length == 2 && command[0] == 127 && ( command[1] == 6 || command[1] == 24))
+            {
+                status = true;
+            }
+
+            return status;
+        }
+
+        private void readerWrite(byte[] command) 
+        {
+            lock (looker)
+            {
+                try
+                {
+                    reader.Write(command, 0, command.Length);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.ToString());
+                }
+            }
+        }
+       
+    }
+}
