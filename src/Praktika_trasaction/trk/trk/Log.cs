@@ -24,28 +24,28 @@ namespace trk
             DateTime dt = DateTime.Now;
 
             string y = dt.ToString("yyyy");
-            path = dirPath + @"\" + y;
+            path = System.IO.Path.Combine(dirPath, y);
             if (!System.IO.Directory.Exists(path))
             {
                 System.IO.Directory.CreateDirectory(path);
             }
 
             string m = dt.ToString("MMMM");
-            path = path + @"\" + m;
+            path = System.IO.Path.Combine(path, m);
             if (!System.IO.Directory.Exists(path))
             {
                 System.IO.Directory.CreateDirectory(path);
             }
 
             string d = dt.ToString("dd");
-            path = path + @"\" + d;
+            path = System.IO.Path.Combine(path, d);
             if (!System.IO.Directory.Exists(path))
             {
                 System.IO.Directory.CreateDirectory(path);
             }
 
             string s = dt.ToString("hh-mm-ss");
-            path = path + @"\" + address.ToString() + "-" + s + ".txt";
+            path = System.IO.Path.Combine(path, address.ToString() + "-" + s + ".txt");
         }
 
         public void WriteLine(string msg) 

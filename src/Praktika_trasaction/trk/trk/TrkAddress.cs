@@ -182,6 +182,7 @@ namespace trk
             }
             else if (markerGetFullVolume)
             {
+                setVolume(commandArray);
                 endTransaction();
             }
         }
@@ -199,7 +200,7 @@ namespace trk
             int floorInt6 = command[12] - num0;
 
             string floorFloatStr = floorInt1.ToString() + floorInt2.ToString() + floorInt3.ToString() + floorInt4.ToString() + "," + floorInt5.ToString() + floorInt6.ToString();
-            Volume = Convert.ToDouble(floorFloatStr);
+            Volume = Convert.ToDouble(floorFloatStr, new System.Globalization.NumberFormatInfo { NumberDecimalSeparator = "," });
 
             markerGetVolume = false;
         }
