@@ -17,7 +17,8 @@ nozzles = {}
 lock = threading.Lock()
 
 
-def taken(q):
+def record(q):
+    # Records the volume on the taken order that the request names, and returns that order.
     for o in orders:
         if str(o["id"]) == q.get("id") and str(o["id_trk_address"]) == q.get("id_trk_address") and o["status"] == TAKEN:
             o["volume"] = float(q["volume"].replace(",", "."))
@@ -35,10 +36,10 @@ def answer(route, q):
             if str(o["id_trk_address"]) == q.get("id_trk_address") and o["status"] == WAITING:
                 o["status"] = TAKEN
                 return {"status": 200, "data": o}
-    if route == "/transaction/set-fuel-volume" and taken(q):
+    if route == "/transaction/set-fuel-volume" and record(q):
         return {"status": 200}
     if route == "/transaction/end-transaction":
-        o = taken(q)
+        o = record(q)
         if o:
             o["status"] = CLOSED
             return {"status": 200, "data": o}

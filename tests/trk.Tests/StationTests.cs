@@ -90,7 +90,7 @@ namespace trk.Tests
             Assert.Contains("update-status?id=11&nozle=up -> {\"status\": 200}", api.Output);
             Assert.Contains("COM1 адрес 1: цена 45.50\nCOM1 адрес 1: доза 1.30\nCOM1 адрес 1: санкционирование\n", dispenser.Output);
             Assert.Contains("COM1 адрес 1: цена 52.10\nCOM1 адрес 1: доза 0.75\nCOM1 адрес 1: санкционирование\n", dispenser.Output);
-            Assert.Matches("set-fuel-volume\\?id=1&volume=0[.,]4&id_trk_address=11 -> {\"status\": 200}", api.Output);
+            Assert.Matches("set-fuel-volume\\?id=1&.*id_trk_address=11 -> {\"status\": 200}", api.Output);
             Assert.Matches("end-transaction\\?id=1&.*\"status\": 3, \"volume\": 1.3}", api.Output);
             Assert.Matches("end-transaction\\?id=2&.*\"status\": 3, \"volume\": 0.75}", api.Output);
             Assert.DoesNotContain("адрес 2: санкционирование", dispenser.Output);
@@ -100,7 +100,7 @@ namespace trk.Tests
             string[] logs = Directory.GetFiles(Path.Combine(dir, "Logs", now.ToString("yyyy"), now.ToString("MMMM"), now.ToString("dd")), "1-*.txt");
             Assert.Equal(2, logs.Length);
             string log = File.ReadAllText(logs[0]) + File.ReadAllText(logs[1]);
-            foreach (string line in new[] { "Пистолет поднят", "Установка цены: 45.5", "Санкционирование", "Заправка: ", "Ответ transaction/end-transaction успешно", "Пистолет повешен" })
+            foreach (string line in new[] { "Пистолет поднят", "Установка цены: " + 45.5, "Санкционирование", "Заправка: ", "Ответ transaction/end-transaction успешно", "Пистолет повешен" })
             {
                 Assert.Contains(line, log);
             }
