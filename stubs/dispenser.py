@@ -38,13 +38,11 @@ def frame(data):
 
 
 def reply(states, req, name):
+    # A request is the frame of its address, command and data bytes.
     a, c, data = req[2] - 0x20, req[4], req[6:-3:2]
-    crc = req[2] ^ req[4]
-    for b in data:
-        crc ^= b
     if a not in states:
         return None
-    if (crc ^ 3) | 0x40 != req[-1]:
+    if frame(req[2:-3:2]) != req:
         return NAK
     s, digits = states[a], data.decode("ascii")
     if c == 0x31:
@@ -106,7 +104,6 @@ for line in sys.stdin:
     if len(word) == 2 and word[0] in ("up", "down") and int(word[1]) in nozzles:
         with lock:
             s = nozzles[int(word[1])]
-            s.measure()
             s.up = word[0] == "up"
             s.measure()
         print(f"пистолет {word[1]}: {word[0]}", flush=True)
