@@ -72,6 +72,7 @@ namespace trk.Tests
             string dir = scratch();
             int port = freePort();
             using var api = new Run(dir, "python3", $"{stubs}/api.py {port} {stubs}/station.json");
+            api.wait("api: http://127.0.0.1:" + port);
             using var trk = startTrk(dir, port);
             trk.wait("COM1 занят");
             using var dispenser = new Run(dir, "python3", $"{stubs}/dispenser.py {stubs}/station.json");
