@@ -38,6 +38,14 @@ namespace System.IO.Ports
             socket = s;
         }
 
+        public void Close()
+        {
+            if (socket != null)
+            {
+                socket.Close();
+            }
+        }
+
         public void Write(byte[] buffer, int offset, int count)
         {
             openSocket().SendTimeout = WriteTimeout;

@@ -49,6 +49,14 @@ namespace trk.Tests
                 }
             }
 
+            // Stops the process for a while, as a dispenser that falls silent.
+            public void pause(int milliseconds)
+            {
+                Process.Start("kill", "-STOP " + process.Id).WaitForExit();
+                System.Threading.Thread.Sleep(milliseconds);
+                Process.Start("kill", "-CONT " + process.Id).WaitForExit();
+            }
+
             public void Dispose() => process.Kill(true);
         }
 
@@ -77,6 +85,8 @@ namespace trk.Tests
             trk.wait("COM1 занят");
             using var dispenser = new Run(dir, "python3", $"{stubs}/dispenser.py {stubs}/station.json");
             trk.wait("id: 1 address: 2 nozle: down status: create volume: 0");
+            dispenser.pause(1500);
+            trk.wait("SocketException");
 
             dispenser.send("up 1");
             api.wait("end-transaction?id=1&");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace trk.Tests
 {
-    // The frame rules of shared/JOBS.md that jobs 2 to 6 rest on.
+    // The frame rules of shared/JOBS.md that jobs 2 to 6 rest on, and the log of job 7 written from several threads.
     public class TrkAddressTests
     {
         // A dispenser's answer: 7F 02, each data byte followed by 7F-byte, 03 03, CRC.
@@ -72,6 +72,32 @@ namespace trk.Tests
             Assert.Equal("fuel", address.statusTrk);
             address.runCommand(answer("4"));
             Assert.Equal("end", address.statusTrk);
+        }
+
+        [Fact]
+        public void fuelVolumeSentAfterTheNozzleWasHungIsNotLogged()
+        {
+            var address = new TrkAddress { address = 1 };
+
+            address.runCommand(answer("0"));
+            address.sendRequestSetFuelVolume(null);
+        }
+
+        [Fact]
+        public void logKeepsEveryLineOfThreadsWritingAtOnce()
+        {
+            var log = new Log(1);
+
+            var threads = Enumerable.Range(0, 4).Select(t => new System.Threading.Thread(() =>
+            {
+                for (int i = 0; i < 200; i++)
+                {
+                    log.WriteLine("Заправка: " + i);
+                }
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            Assert.Equal(800, System.IO.File.ReadAllLines(log.path).Length);
         }
     }
 }

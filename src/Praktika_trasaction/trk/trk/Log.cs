@@ -9,6 +9,7 @@ namespace trk
         public System.IO.StreamWriter reader;
 
         private static string dirPath = @"Logs";
+        private static object looker = new object();
         
         public static void install() 
         {
@@ -50,10 +51,13 @@ namespace trk
 
         public void WriteLine(string msg) 
         {
-            DateTime dt = DateTime.Now;
-            reader = new System.IO.StreamWriter(path, true);
-            reader.WriteLine(dt.ToString("hh:mm:ss") + " " + msg);
-            reader.Close();
+            lock (looker)
+            {
+                DateTime dt = DateTime.Now;
+                reader = new System.IO.StreamWriter(path, true);
+                reader.WriteLine(dt.ToString("hh:mm:ss") + " " + msg);
+                reader.Close();
+            }
         }
 
 

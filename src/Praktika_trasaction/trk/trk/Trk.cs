@@ -47,6 +47,11 @@ namespace trk
         
         public void sendRequestTrkAddressesStatus(object sender)
         {
+            if (!System.Threading.Monitor.TryEnter(looker))
+            {
+                return;
+            }
+
             try
             {   
                 Console.Clear();
@@ -103,7 +108,12 @@ namespace trk
             catch (Exception e)
             {
                Console.WriteLine(e.ToString());
+               reader.Close();
                install();
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(looker);
             }
         }
 

@@ -343,7 +343,7 @@ namespace trk
             IRestResponse response = client.Execute(request);
             markerTransaction = false;
 
-            log.WriteLine("Заправка: " + volume);
+            log?.WriteLine("Заправка: " + volume);
         }
 
         public void sendRequestEnd()
