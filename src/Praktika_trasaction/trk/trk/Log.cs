@@ -9,7 +9,7 @@ namespace trk
         public System.IO.StreamWriter reader;
 
         private static string dirPath = @"Logs";
-        private static object looker = new object();
+        private static object locker = new object();
         
         public static void install() 
         {
@@ -51,7 +51,7 @@ namespace trk
 
         public void WriteLine(string msg) 
         {
-            lock (looker)
+            lock (locker)
             {
                 DateTime dt = DateTime.Now;
                 reader = new System.IO.StreamWriter(path, true);

@@ -12,7 +12,7 @@ namespace trk
 
         public System.IO.Ports.SerialPort reader;
         public TrkAddress[] addresses;
-        private object looker = new object();
+        private object locker = new object();
         public int indexAddressNow;
 
         public void install() 
@@ -47,7 +47,7 @@ namespace trk
         
         public void sendRequestTrkAddressesStatus(object sender)
         {
-            if (!System.Threading.Monitor.TryEnter(looker))
+            if (!System.Threading.Monitor.TryEnter(locker))
             {
                 return;
             }
@@ -113,13 +113,13 @@ namespace trk
             }
             finally
             {
-                System.Threading.Monitor.Exit(looker);
+                System.Threading.Monitor.Exit(locker);
             }
         }
 
         public void getResponseTrk()
         {
-            lock (looker)
+            lock (locker)
             {
                 List<byte> values = new List<byte>();
 
@@ -169,7 +169,7 @@ namespace trk
 
         private void readerWrite(byte[] command) 
         {
-            lock (looker)
+            lock (locker)
             {
                 try
                 {
