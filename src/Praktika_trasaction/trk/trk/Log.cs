@@ -6,7 +6,7 @@ namespace trk
     {
         public string path;
         public int address;
-        public System.IO.StreamWriter reader;
+        public System.IO.StreamWriter writer;
 
         private static string dirPath = @"Logs";
         private static object locker = new object();
@@ -54,9 +54,9 @@ namespace trk
             lock (locker)
             {
                 DateTime dt = DateTime.Now;
-                reader = new System.IO.StreamWriter(path, true);
-                reader.WriteLine(dt.ToString("hh:mm:ss") + " " + msg);
-                reader.Close();
+                writer = new System.IO.StreamWriter(path, true);
+                writer.WriteLine(dt.ToString("hh:mm:ss") + " " + msg);
+                writer.Close();
             }
         }
 
