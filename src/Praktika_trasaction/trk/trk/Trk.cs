@@ -10,7 +10,7 @@ namespace trk
         public int port { get; set; }
 
 
-        public System.IO.Ports.SerialPort reader;
+        public System.IO.Ports.SerialPort serialPort;
         public TrkAddress[] addresses;
         private object locker = new object();
         public int indexAddressNow;
@@ -22,19 +22,19 @@ namespace trk
 
             string namePort = "COM" + portTrk;
 
-            reader = new System.IO.Ports.SerialPort(namePort);
-            reader.BaudRate = 4800;
-            reader.Parity = System.IO.Ports.Parity.Even;
-            reader.StopBits = System.IO.Ports.StopBits.Two;
-            reader.DataBits = 7;
-            reader.Handshake = System.IO.Ports.Handshake.None;
-            reader.RtsEnable = true;
-            reader.WriteTimeout = 400;
-            reader.ReadTimeout  = 400;
+            serialPort = new System.IO.Ports.SerialPort(namePort);
+            serialPort.BaudRate = 4800;
+            serialPort.Parity = System.IO.Ports.Parity.Even;
+            serialPort.StopBits = System.IO.Ports.StopBits.Two;
+            serialPort.DataBits = 7;
+            serialPort.Handshake = System.IO.Ports.Handshake.None;
+            serialPort.RtsEnable = true;
+            serialPort.WriteTimeout = 400;
+            serialPort.ReadTimeout  = 400;
             
             try
             {
-                reader.Open();
+                serialPort.Open();
             }catch(Exception e)
             {
                 Console.WriteLine(namePort + " занят");
@@ -61,21 +61,21 @@ namespace trk
                     indexAddressNow = i;
                     byteArray = addresses[i].getCommandStatusWrite();
 
-                    readerWrite(byteArray);
+                    serialPortWrite(byteArray);
                     getResponseTrk();
 
                     if (addresses[i].statusTrk == "set-doza")
                     {
                         byteArray = addresses[i].getCommandSetPrice();
-                        readerWrite(byteArray);
+                        serialPortWrite(byteArray);
                         getResponseTrk();
 
                         byteArray = addresses[i].getCommandSetDoza();
-                        readerWrite(byteArray);
+                        serialPortWrite(byteArray);
                         getResponseTrk();
 
                         byteArray = addresses[i].getCommandAuthorization();
-                        readerWrite(byteArray);
+                        serialPortWrite(byteArray);
                         getResponseTrk();
 
                         addresses[i].statusTrk = "set-doza-ok";
@@ -84,18 +84,18 @@ namespace trk
                     if (addresses[i].statusTrk == "fuel")
                     {
                         byteArray = addresses[i].getCommandNowVolume();
-                        readerWrite(byteArray);
+                        serialPortWrite(byteArray);
                         getResponseTrk();
                     }
 
                     if (addresses[i].statusTrk == "end")
                     {
                         byteArray = addresses[i].getCommandNowFullVolume();
-                        readerWrite(byteArray);
+                        serialPortWrite(byteArray);
                         getResponseTrk();
 
                         byteArray = addresses[i].getCommandEnd();
-                        readerWrite(byteArray);
+                        serialPortWrite(byteArray);
                         getResponseTrk();
 
                         addresses[i].sendRequestEnd();
@@ -108,7 +108,7 @@ namespace trk
             catch (Exception e)
             {
                Console.WriteLine(e.ToString());
-               reader.Close();
+               serialPort.Close();
                install();
             }
             finally
@@ -125,7 +125,7 @@ namespace trk
 
                 while (!validCommand(values.ToArray()))
                 {
-                    values.Add((byte)reader.ReadByte());
+                    values.Add((byte)serialPort.ReadByte());
                 }
 
                 addresses[indexAddressNow].runCommand(values.ToArray());
@@ -167,13 +167,13 @@ namespace trk
             return status;
         }
 
-        private void readerWrite(byte[] command) 
+        private void serialPortWrite(byte[] command) 
         {
             lock (locker)
             {
                 try
                 {
-                    reader.Write(command, 0, command.Length);
+                    serialPort.Write(command, 0, command.Length);
                 }
                 catch (Exception e)
                 {
