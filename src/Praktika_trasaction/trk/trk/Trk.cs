@@ -17,10 +17,7 @@ namespace trk
 
         public void install() 
         {
-            int idTrk = id;
-            int portTrk = port;
-
-            string namePort = "COM" + portTrk;
+            string namePort = "COM" + port;
 
             serialPort = new System.IO.Ports.SerialPort(namePort);
             serialPort.BaudRate = 4800;
