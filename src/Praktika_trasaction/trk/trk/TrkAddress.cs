@@ -191,16 +191,16 @@ namespace trk
         {
             int num0 = 0x30;
 
-            int floorInt1 = command[2] - num0;
-            int floorInt2 = command[4] - num0;
-            int floorInt3 = command[6] - num0;
-            int floorInt4 = command[8] - num0;
+            int digit1 = command[2] - num0;
+            int digit2 = command[4] - num0;
+            int digit3 = command[6] - num0;
+            int digit4 = command[8] - num0;
 
-            int floorInt5 = command[10] - num0;
-            int floorInt6 = command[12] - num0;
+            int digit5 = command[10] - num0;
+            int digit6 = command[12] - num0;
 
-            string floorFloatStr = floorInt1.ToString() + floorInt2.ToString() + floorInt3.ToString() + floorInt4.ToString() + "," + floorInt5.ToString() + floorInt6.ToString();
-            Volume = Convert.ToDouble(floorFloatStr, new System.Globalization.NumberFormatInfo { NumberDecimalSeparator = "," });
+            string volumeStr = digit1.ToString() + digit2.ToString() + digit3.ToString() + digit4.ToString() + "," + digit5.ToString() + digit6.ToString();
+            Volume = Convert.ToDouble(volumeStr, new System.Globalization.NumberFormatInfo { NumberDecimalSeparator = "," });
 
             markerGetVolume = false;
         }
@@ -278,23 +278,23 @@ namespace trk
 
 
             int num = (Int32)volumeStart;
-            int floor = (Int32)Math.Round((volumeStart - num) * 100);
+            int fraction = (Int32)Math.Round((volumeStart - num) * 100);
           
 
             int num1 = num / 100;
             int num2 = (num - (num1 * 100)) / 10;
             int num3 = (num - (num1 * 100)) - (num2 * 10);
 
-            int floor1 = floor / 10;
-            int floor2 = floor - (floor1 * 10);
+            int fraction1 = fraction / 10;
+            int fraction2 = fraction - (fraction1 * 10);
 
             int num0 = 0x30;
 
             doza[0] = (byte)(num0 + num1);
             doza[1] = (byte)(num0 + num2);
             doza[2] = (byte)(num0 + num3);
-            doza[3] = (byte)(num0 + floor1);
-            doza[4] = (byte)(num0 + floor2);
+            doza[3] = (byte)(num0 + fraction1);
+            doza[4] = (byte)(num0 + fraction2);
 
             log.WriteLine("Задана доза: " + volumeStart);
             return getCommandWrite(0x54, doza);
@@ -305,21 +305,21 @@ namespace trk
             byte[] price = new byte[4];
 
             int num = (Int32)this.price;
-            int floor = (Int32)Math.Round((this.price - num) * 100);
+            int fraction = (Int32)Math.Round((this.price - num) * 100);
             
 
             int num1 = num / 10;
             int num2 = num - (num1 * 10);
 
-            int floor1 = floor / 10;
-            int floor2 = floor - (floor1 * 10);
+            int fraction1 = fraction / 10;
+            int fraction2 = fraction - (fraction1 * 10);
 
             int num0 = 0x30;
 
             price[0] = (byte)(num0 + num1);
             price[1] = (byte)(num0 + num2);
-            price[2] = (byte)(num0 + floor1);
-            price[3] = (byte)(num0 + floor2);
+            price[2] = (byte)(num0 + fraction1);
+            price[3] = (byte)(num0 + fraction2);
 
             log.WriteLine("Установка цены: " + this.price);
 
