@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 # Stand-in for the station's fuel dispensers (ТРК): for each dispenser of station.json it listens on the
 # Unix-domain socket COM<port> in the working directory, where stubs/SerialPort.cs connects, and answers the
-# frames of shared/JOBS.md for its addresses. As a serial line has one end, it serves one connection at a time,
+# frames trk sends to its addresses. As a serial line has one end, it serves one connection at a time,
 # and the next only once that one is closed. A line "up N" or "down N" on standard input lifts or hangs nozzle N.
 # After authorisation it dispenses RATE litres a second until the dose; hanging the nozzle ends the fuelling there.
 # Usage: python3 stubs/dispenser.py stubs/station.json

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace trk.Tests
 {
-    // The jobs of shared/JOBS.md through the built program, run against stubs/api.py and stubs/dispenser.py
+    // The built program, run against stubs/api.py and stubs/dispenser.py
     // in a scratch folder, as the README starts them.
     public class StationTests
     {

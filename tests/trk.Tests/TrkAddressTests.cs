@@ -4,7 +4,7 @@ using Xunit;
 
 namespace trk.Tests
 {
-    // The frame rules of shared/JOBS.md that jobs 2 to 6 rest on, and the log of job 7 written from several threads.
+    // The dispenser frame rules that polling and fuelling rest on, and the log written from several threads.
     public class TrkAddressTests
     {
         // A dispenser's answer: 7F 02, each data byte followed by 7F-byte, 03 03, CRC.
